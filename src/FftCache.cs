@@ -36,9 +36,9 @@ namespace Cache {
         }
 
         public static void CheckCacheFolder() {
-            var cache = AppConfig.Instance;
-            var folder = cache.GlobalCachePath;
-            var size = cache.GlobalCacheSizeMb;
+            var config = AppConfig.Instance;
+            var folder = config.GlobalCachePath;
+            var size = config.GlobalCacheSizeMb;
             var sortedList = new DirectoryInfo(folder).GetFiles().OrderByDescending(f => f.LastWriteTimeUtc).ToList();
             long totalSize = 0;
 
