@@ -165,7 +165,7 @@ namespace Cache {
 
                 sha1.TransformBlock(buffer, 0, remaining, null, 0);
 
-                // If this is still not enough, then take data from the ned of the cache...
+                // If this is still not enough, then take data from the end of the cache...
                 if (remaining == SHA_DATA_LEN) {
                     remaining = 0;
                     for (Int32 block = TotalChunks - 1; block >= 0 && remaining < SHA_DATA_LEN; --block) {
